@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Stubs")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+d9da8209f86c67e2bcc7a02729c3cace7248a30d")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+4996c74383a1841773de21200694223f072888bb")]
 [assembly: System.Reflection.AssemblyProductAttribute("Stubs")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Stubs")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
