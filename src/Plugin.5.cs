@@ -332,7 +332,7 @@ namespace EvreRia.DualCrossbows
             /// name; for example "rig:RightHand" matches "RightHand". It returns null when nothing
             /// matches.
             /// </summary>
-            private Transform Bone(Animator a, HumanBodyBones b, string[] names)
+            private Transform Bone(Animator a, HumanBodyBones b, params string[] names)
             {
                 if (a && a.isHuman) { Transform h = a.GetBoneTransform(b); if (h) return h; }
                 return GetComponentsInChildren<Transform>(true).FirstOrDefault(t => names.Any(n => string.Equals(n, t.name, StringComparison.OrdinalIgnoreCase) || t.name.EndsWith(":" + n, StringComparison.OrdinalIgnoreCase)));

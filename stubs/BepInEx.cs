@@ -55,3 +55,15 @@ namespace BepInEx.Bootstrap
         public static GameObject ManagerObject => manager ? manager : (manager = new GameObject("BepInEx_Manager"));
     }
 }
+
+namespace HarmonyLib
+{
+    /// <summary>
+    /// BepInEx ships its own Harmony build, which can unpatch an instance's own patches in one
+    /// call; with the plain Lib.Harmony package that is UnpatchAll of the instance's id.
+    /// </summary>
+    public static class BepInExHarmonyExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
