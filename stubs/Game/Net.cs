@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -55,6 +56,8 @@ public class ZDO
     public int GetInt(string name, int fallback = 0) => values.TryGetValue(name, out var v) && v is int i ? i : fallback;
     public float GetFloat(string name, float fallback = 0f) => values.TryGetValue(name, out var v) && v is float f ? f : fallback;
     public Vector3 GetVec3(string name, Vector3 fallback) => values.TryGetValue(name, out var v) && v is Vector3 p ? p : fallback;
+    /// <summary>Host side: the int values, as the game's debug view lists them.</summary>
+    public override string ToString() => string.Join(" ", values.Where(v => v.Value is int).OrderBy(v => v.Key).Select(v => v.Key + "=" + v.Value));
 }
 
 public class ZNetView : MonoBehaviour
