@@ -197,6 +197,7 @@ namespace UnityEngine
     {
         public Keyframe[] keys;
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public AnimationCurve() { keys = new Keyframe[0]; }
     }
 
     [Serializable]
