@@ -10,7 +10,7 @@ using UnityEngine;
 
 public static class Program
 {
-    const string Demo = "30:RMB 60:RMB+LMB 10:- 1:Q 60:- 40:RMB+LMB 40:- 1:Tilde 5:- 20:RMB+Space+S 60:- 260:MMB 1:- 10:- 150:-";
+    const string Demo = "30:RMB 60:RMB+LMB 10:- 1:Q 60:- 40:RMB+LMB 40:- 1:Tilde 5:- 260:MMB 1:- 150:- 20:RMB+Space+S 60:-";
 
     public static void Main(string[] args)
     {
