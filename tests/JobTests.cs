@@ -1,5 +1,6 @@
 using System.Linq;
 using EvreRia.DualCrossbows;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -111,5 +112,76 @@ public class JobTests
         w.Frames(100); w.Frames(5, RMB); w.Frames(1, RMB, KeyCode.Space, KeyCode.D); w.Frames(30);
         Assert.Equal("9/9", w.Loaded());
         Assert.True(w.Player.transform.position.x > start.x + 2f);
+    }
+
+    [Fact]
+    public void LoadPatchesTheGameAndUnloadRemovesEveryPatch()
+    {
+        var w = World.Start();
+        var onHit = AccessTools.Method(typeof(Projectile), "OnHit");
+        Assert.Contains(Plugin.Guid, Harmony.GetPatchInfo(onHit).Owners);
+        Object.Destroy(w.Plugin); w.Frames(1);
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
+    }
+
+    static T Beside<T>(string name, Vector3 at) where T : Component
+    {
+        var g = new GameObject(name) { layer = LayerMask.NameToLayer(typeof(T) == typeof(Character) ? "character" : "Default") };
+        g.SetActive(false);
+        g.AddComponent<CapsuleCollider>().center = Vector3.up;
+        g.AddComponent<ZNetView>();
+        var c = g.AddComponent<T>();
+        g.transform.position = at;
+        g.SetActive(true);
+        return c;
+    }
+
+    static void ShootElement(World w, int presses)
+    {
+        for (int i = 0; i < presses; i++) { w.Frames(1, KeyCode.BackQuote); w.Frames(1); }
+        w.Frames(1, KeyCode.Q); w.Frames(180);
+        w.Frames(10, RMB, LMB); w.Frames(40);
+    }
+
+    [Fact]
+    public void ElementImpactsSplashNearbyFoesAndBlastRocksOutsideWards()
+    {
+        var w = World.Start("BR_DualCrossbowsIron", ("BR_CrossbowMagazineEikthyr", 20));
+        var near = Beside<Character>("Neck", new Vector3(1.5f, 0, 12));
+        var far = Beside<Character>("Boar", new Vector3(15, 0, 12));
+        w.Frames(5); ShootElement(w, 1);
+        Assert.True(near.m_health < 100f);
+        Assert.Equal(100f, far.m_health);
+
+        w = World.Start("BR_DualCrossbowsIron", ("BR_CrossbowMagazineSigil", 20));
+        near = Beside<Character>("Neck", new Vector3(2, 0, 12));
+        far = Beside<Character>("Boar", new Vector3(-3, 0, 12));
+        w.Frames(5); ShootElement(w, 4);
+        Assert.True(near.m_health < 100f);
+        Assert.Equal(100f, far.m_health);
+
+        w = World.Start("BR_DualCrossbowsIron", ("BR_CrossbowMagazineYagluth", 40));
+        var rock = Beside<MineRock>("rock", new Vector3(1.5f, 0, 12));
+        w.Frames(5); ShootElement(w, 3);
+        Assert.True(rock.m_health < 100f);
+        float left = rock.m_health;
+        Beside<PrivateArea>("guard_stone", new Vector3(0, 0, 12));
+        ShootElement(w, 0);
+        Assert.Equal(left, rock.m_health);
+    }
+
+    [Fact]
+    public void PlayerCarriesThePoseBothHandsHoldTheModelAndChargingShowsAnAura()
+    {
+        var w = Loaded();
+        var pose = w.Player.GetComponent<Plugin.DualPose>();
+        Assert.NotNull(pose);
+        var hands = w.Player.GetComponent<VisEquipment>();
+        Assert.All(new[] { hands.m_rightHand, hands.m_leftHand }, h => Assert.Contains(h.GetComponentsInChildren<Transform>(), t => t.name == "BR_DC_Arsenal"));
+        Assert.NotNull(w.Db.GetItemPrefab("BR_DualCrossbowsArcana").GetComponentInChildren<Plugin.RelicGlow>(true));
+        var aura = AccessTools.Field(typeof(Plugin.DualPose), "aura");
+        Assert.Null(aura.GetValue(pose));
+        w.Frames(60, MMB);
+        Assert.NotNull(aura.GetValue(pose) as Plugin.ChargeAura);
     }
 }
