@@ -468,7 +468,7 @@ namespace EvreRia.DualCrossbows
             }
             if (kind == 1) Lightning(at);
             else if (kind == 2) { IceRemnants(at); Ring(at, new Color(.94f, .99f, 1, .95f), 3f, .65f); Ring(at, new Color(.55f, .84f, 1, .75f), 2.3f, .48f); Burst(at, new Color(.95f, .99f, 1, .85f), 55, 5, .7f, 1.15f, true); Burst(at, new Color(.7f, .9f, 1, .8f), 18, 2.5f, .28f, .8f, false); }
-            else { MeteorFlash(at); Ring(at, new Color(1, .58f, .13f), 2.4f, .37f); Burst(at, new Color(1, .36f, .04f), 34, 6, .23f, .59f, true); Burst(at + Vector3.up * .21f, new Color(1, .82f, .47f), 16, 4.7f, .13f, .35f, false); }
+            else if (kind == 3) { MeteorFlash(at); Ring(at, new Color(1, .58f, .13f), 2.4f, .37f); Burst(at, new Color(1, .36f, .04f), 34, 6, .23f, .59f, true); Burst(at + Vector3.up * .21f, new Color(1, .82f, .47f), 16, 4.7f, .13f, .35f, false); }
             // Sound type is kind + 4, so kinds 0 to 3 play types 4 to 7; kind 1 plays type 5.
             PlaySound(at, kind + 4);
         }
