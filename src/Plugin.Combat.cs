@@ -169,9 +169,9 @@ namespace EvreRia.DualCrossbows
         {
             if (hand < 0 || hand > 1) { return false; }
             int element = reloadAmmo;
-            int current = Element(d, hand);
+            int loadedElement = Element(d, hand);
             int loaded = Count(d, hand);
-            int retained = current == element ? loaded : 0;
+            int retained = loadedElement == element ? loaded : 0;
             int missing = Capacity(d) - retained;
             if (missing <= 0) { return false; }
             int reserve = Reserve(d, element);
@@ -196,7 +196,7 @@ namespace EvreRia.DualCrossbows
             int fill = Mathf.Min(missing, reserve);
             // Bolts of the old element go back to their own reserve before the hand switches
             // element.
-            if (current != element && loaded > 0) { SetReserve(d, current, Reserve(d, current) + loaded); }
+            if (loadedElement != element && loaded > 0) { SetReserve(d, loadedElement, Reserve(d, loadedElement) + loaded); }
             SetReserve(d, element, reserve - fill); d.m_customData[ElementKeys[hand]] = element.ToString(); Store(p, d, hand, retained + fill);
             // br.dc.latch is incremented on each successful reload.
             var view = p.GetComponent<ZNetView>(); if (view && view.IsValid() && view.IsOwner()) { var z = view.GetZDO(); z.Set("br.dc.latch", z.GetInt("br.dc.latch", 0) + 1); }
@@ -471,7 +471,7 @@ namespace EvreRia.DualCrossbows
             var nearby = Physics.OverlapSphere(s.pos, radius, SolidMask(), QueryTriggerInteraction.Ignore).Select((Collider x) => x.GetComponentInParent<Character>()).Distinct().Where((Character x) => x && x != s.directTarget).OrderBy((Character x) => (x.transform.position - s.pos).sqrMagnitude);
             foreach (Character c in nearby)
             {
-                if (!CanWindHit(s.attacker, c)) { continue; }
+                if (!CanHit(s.attacker, c)) { continue; }
                 Vector3 point = c.transform.position + Vector3.up, dir = (point - s.pos).normalized;
                 // Element 7 only hits targets inside a cone of about 52° around the line from the
                 // attacker through the impact.
@@ -481,8 +481,8 @@ namespace EvreRia.DualCrossbows
                 HitData h = new HitData(); h.m_damage = Payload(k);
                 // Only elemental and blunt parts are scaled, to 45% for element 9, 25% for element
                 // 8 and 55% for the others.
-                float gale = k == 9 ? .45f : k == 8 ? .25f : .55f;
-                h.m_damage.m_fire *= gale; h.m_damage.m_poison *= gale; h.m_damage.m_lightning *= gale; h.m_damage.m_frost *= gale; h.m_damage.m_spirit *= gale; h.m_damage.m_blunt *= gale;
+                float splash = k == 9 ? .45f : k == 8 ? .25f : .55f;
+                h.m_damage.m_fire *= splash; h.m_damage.m_poison *= splash; h.m_damage.m_lightning *= splash; h.m_damage.m_frost *= splash; h.m_damage.m_spirit *= splash; h.m_damage.m_blunt *= splash;
                 h.m_dir = dir; h.m_point = point; h.m_ranged = true; h.m_pushForce = k == 8 ? 40f : 3f; h.SetAttacker(s.attacker);
                 // The countdown stops the loop once the per-element target count is reached.
                 c.Damage(h); if (--affected == 0) { break; }

@@ -89,7 +89,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
    // Targets are built as multiples of reach (upper plus lower length) from the shoulder, so they
    // fit any rig size; near-zero bone lengths abort the pose.
    Vector3 a=upper.position,b=lower.position,c=hand.position;float upperLength=Vector3.Distance(a,b),lowerLength=Vector3.Distance(b,c);if(upperLength<.01f||lowerLength<.01f)return;float reach=upperLength+lowerLength;
-   bool moving=mode==(int)BrainMode.Sprint||mode==(int)BrainMode.LatchedIdle||mode==(int)BrainMode.TacticalRetreat;
+   bool moving=mode==(int)PoseMode.Idle||mode==(int)PoseMode.LatchedIdle||mode==(int)PoseMode.Dodge;
    Vector3 gripTarget;
    if(moving) {
     // side is ±player right, so facing is +1 for the right arm and -1 for the left, and the two
@@ -107,7 +107,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     float lift=Mathf.Sin(Mathf.Clamp01(reloadProgress)*Mathf.PI);
     gripTarget=a+body*reach*(.48f-.24f*lift)-Vector3.up*reach*(.12f+.16f*lift)-side*reach*.12f;
     dir=(body+Vector3.up*(.15f+.62f*lift)).normalized;
-   } else if(mode==(int)BrainMode.ReloadRight || mode==(int)BrainMode.ReloadLeft) {
+   } else if(mode==(int)PoseMode.ReloadRight || mode==(int)PoseMode.ReloadLeft) {
     float lift=Mathf.Sin(Mathf.Clamp01(reloadProgress)*Mathf.PI);
     gripTarget=a+body*reach*(.40f+.08f*lift)-Vector3.up*reach*.16f+side*reach*.33f;
     dir=(body+Vector3.up*ShotInterval).normalized;
@@ -180,12 +180,12 @@ public sealed partial class Plugin : BaseUnityPlugin {
    // For the local player, the mode comes from live plugin state, in priority order, rather than
    // from the ZDO.
    if(p==Player.m_localPlayer && Instance) {
-    if(Instance.barrageRemaining>0)modeValue=(int)BrainMode.VolleyLeft;
-    else if(Time.time<Instance.windReleaseUntil)modeValue=(int)BrainMode.VolleyRight;
-    else if(Instance.dodging)modeValue=(int)BrainMode.TacticalRetreat;
-    else if(Instance.reloadHand>=0)modeValue=(int)BrainMode.ReloadRight+Instance.reloadHand;
-    else if(Instance.aimRequested || !Busy(p,false) && ZInput.GetButton("Block"))modeValue=(int)BrainMode.EliteAimStance;
-    else modeValue=(int)BrainMode.Sprint;
+    if(Instance.barrageRemaining>0)modeValue=(int)PoseMode.Charge;
+    else if(Time.time<Instance.windReleaseUntil)modeValue=(int)PoseMode.Release;
+    else if(Instance.dodging)modeValue=(int)PoseMode.Dodge;
+    else if(Instance.reloadHand>=0)modeValue=(int)PoseMode.ReloadRight+Instance.reloadHand;
+    else if(Instance.aimRequested || !Busy(p,false) && ZInput.GetButton("Block"))modeValue=(int)PoseMode.Aim;
+    else modeValue=(int)PoseMode.Idle;
    }
    int charge=z.GetInt(ZCharge,0);
    // The sound plays only when the stage changes; the aura exists only while the stage is above 0
@@ -197,11 +197,11 @@ public sealed partial class Plugin : BaseUnityPlugin {
    } else if(aura)Destroy(aura.gameObject);
    // A wind change sets full kick for this frame; Spring recomputes both kicks the next frame.
    int wind=z.GetInt(ZWind,0);if(wind!=lastWind){if(wind!=0){rightKick=leftKick=1;PlaySound(p.transform.position,4);}lastWind=wind;}
-   BrainMode mode=(BrainMode)modeValue;
-   bool mirrored=mode==BrainMode.EliteAimStance ||
-    mode==BrainMode.VolleyLeft || mode==BrainMode.VolleyRight;
+   PoseMode mode=(PoseMode)modeValue;
+   bool mirrored=mode==PoseMode.Aim ||
+    mode==PoseMode.Charge || mode==PoseMode.Release;
    bool nativeReady=Instance && Instance.nativeDualReady &&
-    (mode==BrainMode.Sprint || mode==BrainMode.LatchedIdle || mode==BrainMode.TacticalRetreat);
+    (mode==PoseMode.Idle || mode==PoseMode.LatchedIdle || mode==PoseMode.Dodge);
    var referenceAim=p.transform.forward;
    Vector3 rawTarget;
    // Outside aiming modes the arms follow body forward; a near-zero aim falls back to it as well.
@@ -228,11 +228,11 @@ public sealed partial class Plugin : BaseUnityPlugin {
    float reloadProgress=Mathf.Clamp01((Time.time-(p==Player.m_localPlayer && Instance?Instance.reloadStarted:visualReloadAt))/ReloadSeconds);
    // Reload modes skip IK: the reloading arm dips by up to 12 and 7 degrees, and both weapons tilt
    // slightly upward.
-   if(modeValue==(int)BrainMode.ReloadRight || modeValue==(int)BrainMode.ReloadLeft) {
+   if(modeValue==(int)PoseMode.ReloadRight || modeValue==(int)PoseMode.ReloadLeft) {
     poseBlend=0;
     float phase=Mathf.Sin(reloadProgress*Mathf.PI);
-    var shooter=modeValue==(int)BrainMode.ReloadRight?ru:lu;
-    var shooterLower=modeValue==(int)BrainMode.ReloadRight?rl:ll;
+    var shooter=modeValue==(int)PoseMode.ReloadRight?ru:lu;
+    var shooterLower=modeValue==(int)PoseMode.ReloadRight?rl:ll;
     if(shooter)shooter.rotation=Quaternion.AngleAxis(-12*phase,p.transform.right)*shooter.rotation;
     if(shooterLower)shooterLower.rotation=Quaternion.AngleAxis(7*phase,p.transform.right)*shooterLower.rotation;
     Vector3 grip=(referenceAim+Vector3.up*.16f).normalized;GripVisual(rh,grip);GripVisual(lh,grip);
@@ -241,37 +241,37 @@ public sealed partial class Plugin : BaseUnityPlugin {
    // Pose strength moves at 9 per second toward 0.54–1 while aiming (by raise), or toward 0.87/0.9
    // rising to 0.96 at the dodge peak.
    poseBlend=Mathf.MoveTowards(poseBlend,mirrored?Mathf.Lerp(.54f,1f,raise):Mathf.Lerp(nativeReady?.87f:.9f,.96f,roll),Time.deltaTime*9);
-   PoseArm(ru,rl,rh,rawTarget,referenceAim,p.transform.right,rightKick,modeValue,modeValue==(int)BrainMode.ReloadRight,poseBlend,reloadProgress);
-   PoseArm(lu,ll,lh,rawTarget,referenceAim,-p.transform.right,leftKick,modeValue,modeValue==(int)BrainMode.ReloadLeft,poseBlend,reloadProgress);
+   PoseArm(ru,rl,rh,rawTarget,referenceAim,p.transform.right,rightKick,modeValue,modeValue==(int)PoseMode.ReloadRight,poseBlend,reloadProgress);
+   PoseArm(lu,ll,lh,rawTarget,referenceAim,-p.transform.right,leftKick,modeValue,modeValue==(int)PoseMode.ReloadLeft,poseBlend,reloadProgress);
    // 1/focus is the smoothed range, never below 2, so both weapons converge on one point along the
    // aim, each lifted slightly by a kick.
-   if(mirrored) {Vector3 target=AimAnchor(p)+rawTarget/Mathf.Max(.001f,focus);Transform la=Muzzle(0),ra=Muzzle(1);if(la)la.rotation=Quaternion.LookRotation((target-la.position).normalized+Vector3.up*rightKick*.04f,Vector3.up);if(ra)ra.rotation=Quaternion.LookRotation((target-ra.position).normalized+Vector3.up*leftKick*.04f,Vector3.up);}
+   if(mirrored) {Vector3 target=AimAnchor(p)+rawTarget/Mathf.Max(.001f,focus);Transform rightMuzzle=Muzzle(0),leftMuzzle=Muzzle(1);if(rightMuzzle)rightMuzzle.rotation=Quaternion.LookRotation((target-rightMuzzle.position).normalized+Vector3.up*rightKick*.04f,Vector3.up);if(leftMuzzle)leftMuzzle.rotation=Quaternion.LookRotation((target-leftMuzzle.position).normalized+Vector3.up*leftKick*.04f,Vector3.up);}
   }
  }
  /// <summary>
  /// The theme picks k (4, 5, 7 or 9), which is both the ElementColors index and the effect shape.
  /// Updates run about 15 times a second, and only while the renderer is visible.
  /// </summary>
- internal sealed class RelicGlow : MonoBehaviour {public string theme;WindStrips se;MeshRenderer r;MaterialPropertyBlock b;float next;int k;void Start(){r=GetComponent<MeshRenderer>();b=new MaterialPropertyBlock();k=theme=="arcana"?4:theme=="molten"?5:theme=="polar"?7:9;}void Update() {if(!r||!r.isVisible||Time.time<next)return;next=Time.time+.066f;float t=Time.time;
+ internal sealed class RelicGlow : MonoBehaviour {public string theme;WindStrips strips;MeshRenderer r;MaterialPropertyBlock b;float next;int k;void Start(){r=GetComponent<MeshRenderer>();b=new MaterialPropertyBlock();k=theme=="arcana"?4:theme=="molten"?5:theme=="polar"?7:9;}void Update() {if(!r||!r.isVisible||Time.time<next)return;next=Time.time+.066f;float t=Time.time;
    // Emission swings ±0.62 around ReloadSeconds at a speed set by the theme; theme 5 adds a fast
    // flicker.
-   float reloadMaterial=ReloadSeconds+.62f*Mathf.Sin(t*(k==4?2.5f:k==5?6:1.75f));
-   if(k==5)reloadMaterial+=.32f*Mathf.Sin(21*t);
-   r.GetPropertyBlock(b);b.SetColor("_EmissionColor",Color.white*reloadMaterial);r.SetPropertyBlock(b);
+   float emission=ReloadSeconds+.62f*Mathf.Sin(t*(k==4?2.5f:k==5?6:1.75f));
+   if(k==5)emission+=.32f*Mathf.Sin(21*t);
+   r.GetPropertyBlock(b);b.SetColor("_EmissionColor",Color.white*emission);r.SetPropertyBlock(b);
    // Beyond 15 units (225 squared) or without a camera, an empty Begin/End pass is run. The strips
    // are created only once the camera is near.
-   var camera=Camera.main;if(!camera || (camera.transform.position-transform.position).sqrMagnitude>225){if(se!=null){se.Begin();se.End();}return;}if(se==null)se=new WindStrips(transform,"BR cut air","wind_ribbon");
+   var camera=Camera.main;if(!camera || (camera.transform.position-transform.position).sqrMagnitude>225){if(strips!=null){strips.Begin();strips.End();}return;}if(strips==null)strips=new WindStrips(transform,"BR cut air","wind_ribbon");
    Vector3 center=transform.TransformPoint(new Vector3(0,.081f,.132f));Vector3 right=transform.right,up=transform.up,forward=transform.forward;
    // Three strips are spaced 2.0944 rad (a third of a turn) apart; low cycles 0 to 1, offset by
    // thirds.
-   se.Begin();se.tint=ElementColors[k];for(int i=0;i<3;i++){float phase=i*2.0944f+t*2,low=Mathf.Repeat(t*.86f+i/3f,1);
-    if(k==4)se.Coil(center,right,forward,up,phase,1.56f,.072f,.072f,.014f,.012f,.94f,i);
-    if(k==5){Vector3 at=center+forward*(i*.09f);se.Sweep(at,at+up*.036f+right*.02f,at+up*.07f-right*.024f,at+up*(.083f+.03f*Mathf.Sin(13*t+i)),.033f,.74f,i);}
+   strips.Begin();strips.tint=ElementColors[k];for(int i=0;i<3;i++){float phase=i*2.0944f+t*2,low=Mathf.Repeat(t*.86f+i/3f,1);
+    if(k==4)strips.Coil(center,right,forward,up,phase,1.56f,.072f,.072f,.014f,.012f,.94f,i);
+    if(k==5){Vector3 at=center+forward*(i*.09f);strips.Sweep(at,at+up*.036f+right*.02f,at+up*.07f-right*.024f,at+up*(.083f+.03f*Mathf.Sin(13*t+i)),.033f,.74f,i);}
     // The polar strips drip downward and fade as low grows.
-    if(k==7){Vector3 d=center+right*(i-1)*.142f+forward*.11f-up*(.016f+low*.098f);se.Sweep(d,d-up*.011f,d-up*.02f,d-up*.028f,.014f,1-low,i);}
-    if(k==9)se.Coil(center+forward*.078f,right,up,forward,phase,3,.046f,.04f,.28f,.012f,.68f,i);}
+    if(k==7){Vector3 d=center+right*(i-1)*.142f+forward*.11f-up*(.016f+low*.098f);strips.Sweep(d,d-up*.011f,d-up*.02f,d-up*.028f,.014f,1-low,i);}
+    if(k==9)strips.Coil(center+forward*.078f,right,up,forward,phase,3,.046f,.04f,.28f,.012f,.68f,i);}
    // Disposes the ribbon strips when the component is destroyed.
-   se.End();}void OnDestroy(){se?.Dispose();}}
+   strips.End();}void OnDestroy(){strips?.Dispose();}}
  sealed partial class Bloom : MonoBehaviour {public int k;public Vector3 forward;internal static int live;WindStrips lines,fog;float age,next;}
 }
 }

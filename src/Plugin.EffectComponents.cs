@@ -565,7 +565,7 @@ namespace EvreRia.DualCrossbows
                 for (var i = 0; i < hits.Length; i++)
                 {
                     var c = hits[i].GetComponentInParent<Character>();
-                    if (!CanWindHit(attacker, c)) continue;
+                    if (!CanHit(attacker, c)) continue;
                     // Projects each collider's point nearest to start onto the path, clamped to
                     // this step, and keeps the nearest accepted Character. With travel 10 and next
                     // 12, a collider projecting at 11.4 wins over one at 11.9.

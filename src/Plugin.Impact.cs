@@ -412,7 +412,7 @@ namespace EvreRia.DualCrossbows
                     {
                         // The direct target is skipped because the projectile's own hit already
                         // struck it.
-                        if (c == __state.directTarget || !CanWindHit(__state.attacker, c)) continue;
+                        if (c == __state.directTarget || !CanHit(__state.attacker, c)) continue;
                         HitData hit = new HitData();
                         if (__state.element == 1) hit.m_damage.m_lightning = 8;
                         else hit.m_damage.m_fire = 18;
@@ -430,7 +430,7 @@ namespace EvreRia.DualCrossbows
         /// Decides which characters a shot may damage. Players count only when both sides have PVP
         /// on.
         /// </summary>
-        static bool CanWindHit(Player owner, Character c)
+        static bool CanHit(Player owner, Character c)
         {
             if (!owner || !c || c == owner) return false;
             if (Call(c, "IsDead") is bool dead && dead) return false;

@@ -33,7 +33,7 @@ namespace EvreRia.DualCrossbows
         private readonly GameObject[] impactFx = new GameObject[AmmoAssets.Length];
 
         /// <summary>
-        /// Indexed by element, where 0 is the standard bolt; ImpactVisual and FlightArt37 index it
+        /// Indexed by element, where 0 is the standard bolt; ImpactVisual and FlightArt index it
         /// directly, so an element must lie in 0 to 9.
         /// </summary>
         private static readonly Color[] ElementColors = { new Color(.75f, .63f, .38f), new Color(.12f, .55f, 1f), new Color(.65f, .92f, 1f), new Color(1f, .19f, .04f), new Color(.74f, .37f, 1f), new Color(1f, .37f, .06f), new Color(.68f, 1f, .1f), new Color(.32f, .78f, 1f), new Color(.25f, .91f, .86f), new Color(.08f, 1f, .69f) };
@@ -269,7 +269,7 @@ namespace EvreRia.DualCrossbows
         /// <summary>
         /// Wind wake behind a flying bolt, rebuilt every .028 s and coloured by element.
         /// </summary>
-        internal sealed class FlightArt37 : MonoBehaviour
+        internal sealed class FlightArt : MonoBehaviour
         {
             public int element;
             private Vector3 prev;

@@ -15,7 +15,7 @@ namespace EvreRia.DualCrossbows
         /// Stored as an int in the ZDO. ReloadLeft must follow ReloadRight, since the mode is
         /// ReloadRight plus the reloading hand.
         /// </summary>
-        internal enum BrainMode { Sprint, EliteAimStance, ReloadRight, ReloadLeft, LatchedIdle, VolleyLeft, TacticalRetreat, VolleyRight }
+        internal enum PoseMode { Idle, Aim, ReloadRight, ReloadLeft, LatchedIdle, Charge, Dodge, Release }
 
         /// <summary>
         /// A jagged bolt that drops from 14 units above its point in .12 s, fades, and is gone

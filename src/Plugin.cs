@@ -138,10 +138,10 @@ void FixedUpdate(){if(!dodging)return;Player p=dodgePlayer;
 /// t is normalised over the dodge length, and a floor of .01 s guards against dividing by zero.
 /// </summary>
 void MoveDodge(Player p){float t=Mathf.Clamp01((Time.time-dodgeStart)/Mathf.Max(.01f,dodgeEnd-dodgeStart));
- float e=Mathf.SmoothStep(0,1,t);Vector3 target=Vector3.Lerp(dodgeFrom,dodgeTo,e);Vector3 current=p.transform.position;
+ float e=Mathf.SmoothStep(0,1,t);Vector3 target=Vector3.Lerp(dodgeFrom,dodgeTo,e);Vector3 position=p.transform.position;
  // Each step sweeps from the player's real position toward the eased target, so walls met
  // mid-dodge stop it. Losing ground ends the dodge at once.
- Vector3 clipped=Sweep(p,current,target);Vector3 g;if(Ground(p,clipped,out g))clipped.y=g.y;else{dodging=false;return;}
+ Vector3 clipped=Sweep(p,position,target);Vector3 g;if(Ground(p,clipped,out g))clipped.y=g.y;else{dodging=false;return;}
  // A blink moves the rigidbody directly and zeroes velocity. A quick step keeps vertical velocity
  // and uses MovePosition.
  Rigidbody rb=p.GetComponent<Rigidbody>();if(rb){if(blink){rb.position=clipped;rb.velocity=Vector3.zero;}
@@ -184,7 +184,7 @@ static void AddBoltTrail(GameObject g,int type){
  TrailRenderer silverRenderer=silver.AddComponent<TrailRenderer>();silverRenderer.sharedMaterial=trailMaterial;silverRenderer.time=.046f;
  silverRenderer.startWidth=type==0?.018f:.032f;silverRenderer.endWidth=0;silverRenderer.startColor=Color.white;
  silverRenderer.endColor=alpha;silverRenderer.minVertexDistance=.055f;silverRenderer.emitting=true;
- g.AddComponent<FlightArt37>().element=type;}
+ g.AddComponent<FlightArt>().element=type;}
 static void Smoke(Vector3 at){
  if(Application.isBatchMode)return;
  try{
