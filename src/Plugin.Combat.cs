@@ -516,7 +516,7 @@ namespace EvreRia.DualCrossbows
                 // Element 8 draws two mirrored sweeps, one on each side of the bolt.
                 for (int i = -1; i <= 1; i += 2) { f.Sweep(p, p + x * i * .45f - v * .5f, p - x * i * .23f - v * 1.1f, p - v * len, .107f, .75f, i + 1); } return;
             }
-            for (int i = 0; i < 2; i++) { f.Coil(p - v * len * .5f, x, y, -v, i * 3.1415927f + t * 26f, 8f, .06f, .19f, len, .075f, .87f, i); }
+            for (int i = 0; i < 2; i++) { f.Coil(p - v * len * .5f, x, y, -v, i * Mathf.PI + t * 26f, 8f, .06f, .19f, len, .075f, .87f, i); }
         }
     }
 }

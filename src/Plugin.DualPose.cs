@@ -65,7 +65,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
   /// gives amount 0.5 and roll 1. The chest twist is applied in world space, and the result is
   /// stored in applied for RestoreChest.
   /// </summary>
-  void Motion(int mode,bool aiming,Vector3 body) {float dt=Mathf.Max(.001f,Time.deltaTime);Vector3 delta=Vector3.ProjectOnPlane(p.transform.position-previous,Vector3.up);previous=p.transform.position;run=Mathf.MoveTowards(run,mode==0?Mathf.Clamp01(delta.magnitude/(dt*5.2f)):0,dt*7);pace+=Mathf.Min(delta.magnitude,ShotInterval)*2.65f;raise=Mathf.MoveTowards(raise,aiming?1:0,dt*8);float amount=Mathf.Clamp01((Time.time-rollAt)/(dodgeSide==2?.29f:.46f));roll=Mathf.Sin(Mathf.PI*Mathf.SmoothStep(0,1,amount));lean=dodgeSide==2?0:dodgeSide*roll;if(!chest)return;original=chest.localRotation;var twist=Quaternion.AngleAxis((dodgeSide==2?-14:24)*roll+run*6-3*(rightKick+leftKick),p.transform.right)*Quaternion.AngleAxis(lean*27+5*(leftKick-rightKick),Vector3.up)*Quaternion.AngleAxis(-lean*23+run*3*Mathf.Sin(pace),body);chest.rotation=twist*chest.rotation;applied=chest.localRotation;twisted=true;}
+  void Motion(int mode,bool aiming,Vector3 body) {float dt=Mathf.Max(.001f,Time.deltaTime);Vector3 delta=Vector3.ProjectOnPlane(p.transform.position-previous,Vector3.up);previous=p.transform.position;run=Mathf.MoveTowards(run,mode==0?Mathf.Clamp01(delta.magnitude/(dt*5.2f)):0,dt*7);pace+=Mathf.Min(delta.magnitude,.2f)*2.65f;raise=Mathf.MoveTowards(raise,aiming?1:0,dt*8);float amount=Mathf.Clamp01((Time.time-rollAt)/(dodgeSide==2?.29f:.46f));roll=Mathf.Sin(Mathf.PI*Mathf.SmoothStep(0,1,amount));lean=dodgeSide==2?0:dodgeSide*roll;if(!chest)return;original=chest.localRotation;var twist=Quaternion.AngleAxis((dodgeSide==2?-14:24)*roll+run*6-3*(rightKick+leftKick),p.transform.right)*Quaternion.AngleAxis(lean*27+5*(leftKick-rightKick),Vector3.up)*Quaternion.AngleAxis(-lean*23+run*3*Mathf.Sin(pace),body);chest.rotation=twist*chest.rotation;applied=chest.localRotation;twisted=true;}
   /// <summary>
   /// Looks for an active child named BR_DC_Arsenal. The hand bones cache the result, which is
   /// reused only while it is still active and under that hand; any other transform is searched on
@@ -110,7 +110,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
    } else if(mode==(int)PoseMode.ReloadRight || mode==(int)PoseMode.ReloadLeft) {
     float lift=Mathf.Sin(Mathf.Clamp01(reloadProgress)*Mathf.PI);
     gripTarget=a+body*reach*(.40f+.08f*lift)-Vector3.up*reach*.16f+side*reach*.33f;
-    dir=(body+Vector3.up*ShotInterval).normalized;
+    dir=(body+Vector3.up*.2f).normalized;
    } else {
     // Aim grip sits at 0.89 of reach along the aim; a full kick of 1 pulls it back to 0.735 and
     // out by 0.05 of reach.
@@ -253,9 +253,9 @@ public sealed partial class Plugin : BaseUnityPlugin {
  /// Updates run about 15 times a second, and only while the renderer is visible.
  /// </summary>
  internal sealed class RelicGlow : MonoBehaviour {public string theme;WindStrips strips;MeshRenderer r;MaterialPropertyBlock b;float next;int k;void Start(){r=GetComponent<MeshRenderer>();b=new MaterialPropertyBlock();k=theme=="arcana"?4:theme=="molten"?5:theme=="polar"?7:9;}void Update() {if(!r||!r.isVisible||Time.time<next)return;next=Time.time+.066f;float t=Time.time;
-   // Emission swings ±0.62 around ReloadSeconds at a speed set by the theme; theme 5 adds a fast
+   // Emission swings ±0.62 around 1.65 at a speed set by the theme; theme 5 adds a fast
    // flicker.
-   float emission=ReloadSeconds+.62f*Mathf.Sin(t*(k==4?2.5f:k==5?6:1.75f));
+   float emission=1.65f+.62f*Mathf.Sin(t*(k==4?2.5f:k==5?6:1.75f));
    if(k==5)emission+=.32f*Mathf.Sin(21*t);
    r.GetPropertyBlock(b);b.SetColor("_EmissionColor",Color.white*emission);r.SetPropertyBlock(b);
    // Beyond 15 units (225 squared) or without a camera, an empty Begin/End pass is run. The strips

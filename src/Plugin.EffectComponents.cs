@@ -606,7 +606,7 @@ namespace EvreRia.DualCrossbows
         }
 
         /// <summary>
-        /// The ring eases from ShotInterval out to radius with a quadratic ease-out: at u=.5 it has
+        /// The ring eases from .2 out to radius with a quadratic ease-out: at u=.5 it has
         /// covered 75 percent. It sits .08 units above the object, fades to transparent, thins from
         /// .16 to .025, and is destroyed once u reaches 1.
         /// </summary>
@@ -623,7 +623,7 @@ namespace EvreRia.DualCrossbows
             {
                 age += Time.deltaTime;
                 var u = Mathf.Clamp01(age / duration);
-                var r = Mathf.Lerp(ShotInterval, radius,
+                var r = Mathf.Lerp(.2f, radius,
                     1f - Mathf.Pow(1f - u, 2f));
                 for (var i = 0; i < 65; i++)
                 {

@@ -534,7 +534,7 @@ namespace EvreRia.DualCrossbows
                     float angle = i*2.39996f + t*(plane==1?-5f:6f) + plane;
                     lines.Coil(at, nx, ny, nz, angle,
                         i%2==0 ? 2.45f : 1.4f, radius*.96f, radius*1.05f, .32f,
-                        i%2==0 ? Plugin.ShotInterval : .065f, alpha * .98f, i + plane);
+                        i%2==0 ? .2f : .065f, alpha * .98f, i + plane);
                 }
             }
             // Twenty spokes lie flat on the floor point. Each runs from 35% to 122% of radius and
@@ -542,7 +542,7 @@ namespace EvreRia.DualCrossbows
             // end.
             for (int i = 0; i < 20; i++)
             {
-                float angle = i * Mathf.PI * 2f / AmmoCraftAmount + t * .9f;
+                float angle = i * Mathf.PI * 2f / 20 + t * .9f;
                 Vector3 side = Orbit(Vector3.right, Vector3.forward, angle);
                 Vector3 far = floor + side * radius * 1.22f + Vector3.up * .12f;
                 Vector3 inner = floor + side * (radius * .35f) + Vector3.up * .06f;

@@ -367,7 +367,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             RecipeFor(list, recipes, items[WeaponIds[5]], station, new[] { "YggdrasilWood", "Eitr", "Carapace", "BlackCore" }, new[] { 16, 12, 10, 2 });
             RecipeFor(list, recipes, items[WeaponIds[6]], station, new[] { "Blackwood", "FlametalNew", "BlackMetal", "SurtlingCore" }, new[] { 18, 16, 8, 4 });
             RecipeFor(list, recipes, items[WeaponIds[7]], station, new[] { "Frostwood", "FreezeGland", "Crystal", "FlametalNew" }, new[] { 16, 8, 10, 10 });
-            RecipeFor(list, recipes, items[WeaponIds[8]], station, new[] { "FineWood", "Chitin", "SerpentScale", "Silver" }, new[] { 14, AmmoCraftAmount, 10, 6 });
+            RecipeFor(list, recipes, items[WeaponIds[8]], station, new[] { "FineWood", "Chitin", "SerpentScale", "Silver" }, new[] { 14, 20, 10, 6 });
             RegisterAmmoRecipeTemplates(list, recipes, station);
             var attached = 0;
             foreach (var recipe in recipes)

@@ -445,7 +445,7 @@ namespace EvreRia.DualCrossbows
             {
                 // GroundFx sets the shard position from the ring point.
                 var position = GroundFx(at + new Vector3(Mathf.Cos(n * 2.39f) * .65f, 0, Mathf.Sin(n * 2.39f) * .65f));
-                if (!NativeVisual("IceShard_0" + (n + 1), position, Quaternion.Euler(0, n * 120, 0), 2f, ShotInterval))
+                if (!NativeVisual("IceShard_0" + (n + 1), position, Quaternion.Euler(0, n * 120, 0), 2f, .2f))
                 {
                     GameObject o = WindCore(null);
                     o.name = "BR_DC_IceRemnant"; o.transform.position = position + Vector3.up * .35f; o.transform.rotation = Quaternion.Euler(-90 + n * 8, 0, n * 15); o.transform.localScale = new Vector3(.65f, .65f, .52f + n * .14f); Destroy(o, 2);

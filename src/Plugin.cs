@@ -86,7 +86,7 @@ void BeginDodge(Player p,ZDO z){
  // The free volley fires only on a blink, and only when both hands hold ammo and the listed
  // durability and 16-stamina checks pass.
  if(blink&&reloadHand<0&&Count(current,0)>0&&Count(current,1)>0
-  &&(!current.m_shared.m_useDurability||current.m_durability>=ShotInterval)
+  &&(!current.m_shared.m_useDurability||current.m_durability>=.2f)
   &&(!(Call(p,"HaveStamina",16f) is bool volleyStamina)||volleyStamina))
   {DualPose pose=p.GetComponent<DualPose>();Vector3 tgt=AimTarget(p);
    // Both muzzles must resolve before either hand fires, so the volley never fires a single bolt
