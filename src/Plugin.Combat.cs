@@ -298,7 +298,7 @@ namespace EvreRia.DualCrossbows
         /// </summary>
         internal static Vector3 Look(Player p)
         {
-            object r = Call(p, "GetLookDir"); Vector3 v = r is Vector3 ? (Vector3)r : p.transform.forward; return v.sqrMagnitude > .01f ? v.normalized : p.transform.forward;
+            Vector3 v = Call(p, "GetLookDir") is Vector3 look ? look : p.transform.forward; return v.sqrMagnitude > .01f ? v.normalized : p.transform.forward;
         }
         /// <summary>
         /// Every check that can fail runs before any ammo, stamina or durability is spent. retreat
@@ -314,11 +314,11 @@ namespace EvreRia.DualCrossbows
             // Matches a Setup overload with 5 or 6 parameters whose first is a Character. The
             // 6-parameter form also receives the bolt item's data.
             MethodInfo setup = typeof(Projectile).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                .FirstOrDefault((MethodInfo m) => m.Name == "Setup" && (m.GetParameters().Length == 5 || m.GetParameters().Length == 6)
+                .FirstOrDefault(m => m.Name == "Setup" && (m.GetParameters().Length == 5 || m.GetParameters().Length == 6)
                     && m.GetParameters()[0].ParameterType == typeof(Character));
             if (setup == null) { Notice("Projectile API unavailable"); return false; }
             if (d.m_shared.m_useDurability && d.m_durability <= 0f) { Notice("Crossbows need repairs"); return false; }
-            object can = Call(p, "HaveStamina", 2f); if (can is bool && !(bool)can) { Notice("Out of stamina"); return false; }
+            if (Call(p, "HaveStamina", 2f) is bool can && !can) { Notice("Out of stamina"); return false; }
             FaceAim(p);
             Vector3 aim = AimTarget(p), fireLook = CameraAim(p);
             DualPose pose = p.GetComponent<DualPose>();
@@ -468,7 +468,7 @@ namespace EvreRia.DualCrossbows
             Vector3 touch = (s.pos - s.attacker.transform.position - Vector3.up).normalized;
             // Colliders are reduced to distinct characters, excluding the directly hit target, and
             // sorted nearest first so the target limit keeps the closest ones.
-            var nearby = Physics.OverlapSphere(s.pos, radius, SolidMask(), QueryTriggerInteraction.Ignore).Select((Collider x) => x.GetComponentInParent<Character>()).Distinct().Where((Character x) => x && x != s.directTarget).OrderBy((Character x) => (x.transform.position - s.pos).sqrMagnitude);
+            var nearby = Physics.OverlapSphere(s.pos, radius, SolidMask(), QueryTriggerInteraction.Ignore).Select(x => x.GetComponentInParent<Character>()).Distinct().Where(x => x && x != s.directTarget).OrderBy(x => (x.transform.position - s.pos).sqrMagnitude);
             foreach (Character c in nearby)
             {
                 if (!CanHit(s.attacker, c)) { continue; }

@@ -39,7 +39,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // Scales the input direction rather than replacing it, so a full-length input of 1
             // becomes 0.48 and steering still works.
             if (Get(__instance, "m_moveDir") is Vector3 moving) Set(__instance, "m_moveDir", moving * 0.48f);
-            var body = (__instance as Component).GetComponent<Rigidbody>();
+            var body = __instance.GetComponent<Rigidbody>();
             if (body)
             {
                 var velocity = body.velocity;
@@ -57,7 +57,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             Call(__instance, "SetMoveDir", Vector3.zero);
             if (Instance.barrageRemaining > 0 || Time.time < Instance.windReleaseUntil)
             {
-                var body = (__instance as Component).GetComponent<Rigidbody>();
+                var body = __instance.GetComponent<Rigidbody>();
                 if (body) { var velocity = body.velocity; body.velocity = new Vector3(0, velocity.y, 0); }
             }
         }
@@ -76,8 +76,8 @@ public sealed partial class Plugin : BaseUnityPlugin
         // facing is kept instead of calling LookRotation on it.
         if (aim.sqrMagnitude < .001f) return;
         var rotation = Quaternion.LookRotation(aim);
-        var body = (p as Component).GetComponent<Rigidbody>();
-        if (body) body.rotation = rotation; else (p as Component).transform.rotation = rotation;
+        var body = p.GetComponent<Rigidbody>();
+        if (body) body.rotation = rotation; else p.transform.rotation = rotation;
     }
     /// <summary>
     /// Returns the direction of the ray through the screen centre, or Look(p) when no main camera
@@ -93,7 +93,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     /// Chest-height origin 1.35 units above the player's position; aim vectors and the
     /// forward-distance test are measured from here.
     /// </summary>
-    private static Vector3 AimAnchor(Player p) => (p as Component).transform.position + Vector3.up * 1.35f;
+    private static Vector3 AimAnchor(Player p) => p.transform.position + Vector3.up * 1.35f;
     /// <summary>
     /// Caches one result per frame and player, so repeated calls in the same frame return the point
     /// computed first.

@@ -288,7 +288,7 @@ namespace EvreRia.DualCrossbows
                 if(wisps==null)wisps=new WindStrips(transform,"BR cut air","wind_filament");
                 // The side vector falls back to world right when flight is near vertical and the
                 // cross product vanishes.
-                var f=move.normalized; var ground=Vector3.Cross(f,Vector3.up); var side=ground.normalized; if(side.sqrMagnitude<.01f)side=Vector3.right; var up=Vector3.Cross(side,f);
+                var f=move.normalized; var side=Vector3.Cross(f,Vector3.up).normalized; if(side.sqrMagnitude<.01f)side=Vector3.right; var up=Vector3.Cross(side,f);
                 // The wake grows at 50 m per second of age up to 1.55 m for the standard bolt and
                 // 2.55 m otherwise; at .02 s it is 1 m.
                 float age=Time.time-born,length=Mathf.Min(age*50f,element==0?1.55f:2.55f);
