@@ -179,7 +179,7 @@ namespace EvreRia.DualCrossbows
             if (Application.isBatchMode) return null;
             if (direction.sqrMagnitude < .001f) direction = Vector3.forward;
             if (WindFlight.Live >= 6) return null;
-            GameObject g = new GameObject("BR_DC_WindFlight_035");
+            GameObject g = new GameObject("BR_DC_WindFlight");
             g.transform.SetPositionAndRotation(origin, Quaternion.LookRotation(direction));
             WindFlight f = g.AddComponent<WindFlight>();
             f.origin = origin; f.direction = direction.normalized; f.primary = primary;
